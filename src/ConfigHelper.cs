@@ -467,7 +467,7 @@ namespace Mimerex.WIX
             var el = doc.Root.XPathSelectElement(configSetting.ConfigPath);
             if (!string.IsNullOrEmpty(value))
             {
-                if (configSetting.WixPropertyName == "CONNECTIONSTRING" && !value.Contains("TrustServerCertificate") && !value.Contains("Trust Server Certificate"))
+                if (configSetting.WixPropertyName == "AMWS_CONNECTIONSTRING" && !value.Contains("TrustServerCertificate") && !value.Contains("Trust Server Certificate"))
                 {
                     session.Log("Adding \"TrustServerCertificate=True\" to the connection string.");
                     value += ";TrustServerCertificate=True";

@@ -195,6 +195,19 @@ namespace Mimerex.WIX.Tests
             Assert.DoesNotContain("Server=db1", log.ToString());
         }
 
+        [Theory]
+        [InlineData("Server=db2;Database=Assets", "Server=db2;Database=Assets;TrustServerCertificate=True")]
+        [InlineData("Server=db2;Database=Assets;TrustServerCertificate=False", "Server=db2;Database=Assets;TrustServerCertificate=False")]
+        public void SetPropertiesToNewConfigurationFile_TrustsTheServerCertificateOfTheAmWsConnection(string oldConnectionString, string expected)
+        {
+            Write("Web.config", $@"<configuration><connectionStrings><add name=""Assets"" connectionString=""{oldConnectionString}"" /></connectionStrings></configuration>");
+
+            Upgrade(AmWs, @"<configuration><connectionStrings><add name=""Assets"" connectionString="""" /></connectionStrings></configuration>");
+
+            var add = XDocument.Load(PathOf("Web.config")).Root.Element("connectionStrings").Element("add");
+            Assert.Equal(expected, add.Attribute("connectionString").Value);
+        }
+
         [Fact]
         public void RollbackRenamedWebConfig_MovesTheBackupBack()
         {
