@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Security.Cryptography;
+using System.Text;
 using System.Xml.Linq;
 using Mimerex.WIX;
 using Newtonsoft.Json.Linq;
@@ -170,7 +171,7 @@ namespace Mimerex.WIX.Tests
 
             Assert.Equal(ActionResult.Success, ConfigHelper.SetPropertiesToNewConfigurationFile(session));
 
-            Assert.Equal(OldWebConfig, File.ReadAllText(PathOf("Web.config")));
+            Assert.Equal(Encoding.UTF8.GetBytes(OldWebConfig), File.ReadAllBytes(PathOf("Web.config")));
             Assert.False(File.Exists(session["RENAMEDCONFIGNAME"]));
         }
 
