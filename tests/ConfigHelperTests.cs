@@ -62,18 +62,32 @@ namespace Mimerex.WIX.Tests
             return session;
         }
 
-        // Runs the actions as the installer does, with the new version's files laid down between reading and writing.
-        private Session Upgrade(string name, string newWebConfig, string newAppsettings = null)
+        // Runs the two actions that back up the old Web.config and read its settings, as the installer does.
+        private Session BackUpAndRead(string name = WebApp)
         {
             var session = NewSession(name);
             Assert.Equal(ActionResult.Success, ConfigHelper.BackupWebConfig(session));
             Assert.Equal(ActionResult.Success, ConfigHelper.GetPropertiesFromWebConfig(session));
+            return session;
+        }
+
+        // A deferred rollback action gets only CustomActionData, from the property of its name.
+        private static ActionResult Rollback(Session session)
+        {
+            var rollback = new Session();
+            rollback["CustomActionData"] = session["RollbackRenamedWebConfig"];
+            return ConfigHelper.RollbackRenamedWebConfig(rollback);
+        }
+
+        // Runs the actions as the installer does, with the new version's files laid down between reading and writing.
+        private void Upgrade(string name, string newWebConfig, string newAppsettings = null)
+        {
+            var session = BackUpAndRead(name);
             Write("SampleWeb.config", "<configuration><changed /></configuration>");
             Write("Web.config", newWebConfig);
             if (newAppsettings != null)
                 Write("appsettings.json", newAppsettings);
             Assert.Equal(ActionResult.Success, ConfigHelper.SetPropertiesToNewConfigurationFile(session));
-            return session;
         }
 
         [Fact]
@@ -164,9 +178,7 @@ namespace Mimerex.WIX.Tests
         [Fact]
         public void SetPropertiesToNewConfigurationFile_WithUnchangedSample_BringsOldWebConfigBack()
         {
-            var session = NewSession();
-            ConfigHelper.BackupWebConfig(session);
-            ConfigHelper.GetPropertiesFromWebConfig(session);
+            var session = BackUpAndRead();
             Write("Web.config", "<configuration />");
 
             Assert.Equal(ActionResult.Success, ConfigHelper.SetPropertiesToNewConfigurationFile(session));
@@ -212,13 +224,9 @@ namespace Mimerex.WIX.Tests
         [Fact]
         public void RollbackRenamedWebConfig_MovesTheBackupBack()
         {
-            var session = NewSession();
-            ConfigHelper.BackupWebConfig(session);
-            ConfigHelper.GetPropertiesFromWebConfig(session);
-            var rollback = new Session();
-            rollback["CustomActionData"] = session["RollbackRenamedWebConfig"];
+            var session = BackUpAndRead();
 
-            Assert.Equal(ActionResult.Success, ConfigHelper.RollbackRenamedWebConfig(rollback));
+            Assert.Equal(ActionResult.Success, Rollback(session));
 
             Assert.Equal(OldWebConfig, File.ReadAllText(PathOf("Web.config")));
             Assert.False(File.Exists(session["RENAMEDCONFIGNAME"]));
@@ -227,14 +235,10 @@ namespace Mimerex.WIX.Tests
         [Fact]
         public void RollbackRenamedWebConfig_LeavesAnExistingWebConfigAlone()
         {
-            var session = NewSession();
-            ConfigHelper.BackupWebConfig(session);
-            ConfigHelper.GetPropertiesFromWebConfig(session);
+            var session = BackUpAndRead();
             Write("Web.config", "<configuration />");
-            var rollback = new Session();
-            rollback["CustomActionData"] = session["RollbackRenamedWebConfig"];
 
-            Assert.Equal(ActionResult.Success, ConfigHelper.RollbackRenamedWebConfig(rollback));
+            Assert.Equal(ActionResult.Success, Rollback(session));
 
             Assert.Equal("<configuration />", File.ReadAllText(PathOf("Web.config")));
             Assert.True(File.Exists(session["RENAMEDCONFIGNAME"]));
