@@ -276,17 +276,17 @@ namespace Mimerex.WIX
             // Only the first match is used. For "connectionStrings/add" that is the first
             // connection string entry, whatever its name.
             var el = doc.Root.XPathSelectElement(configPath);
-            if (el != null)
+            // An element without the attribute is skipped like a missing path, so the property
+            // stays unset.
+            if (el?.Attribute(configAttributeName) != null)
             {
-                // The element must carry the attribute. If it is missing, Attribute returns null,
-                // the access throws, and the whole action fails.
                 string value = el.Attribute(configAttributeName).Value;
                 session.Log("Property set to: \"" + MaskIfSecret(wixPropertyName, value) + "\"");
                 session[wixPropertyName] = value;
             }
             else
             {
-                session.Log("No such path found in configuration file.");
+                session.Log("No such path or attribute found in configuration file.");
             }
         }
 

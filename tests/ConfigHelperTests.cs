@@ -151,13 +151,15 @@ namespace Mimerex.WIX.Tests
         }
 
         [Fact]
-        public void GetPropertiesFromWebConfig_FailsWhenAnElementLacksTheAttribute()
+        public void GetPropertiesFromWebConfig_SkipsAnElementThatLacksTheAttribute()
         {
-            Write("Web.config", @"<configuration><appSettings><add key=""AppName"" /></appSettings></configuration>");
-            var session = NewSession();
-            ConfigHelper.BackupWebConfig(session);
+            Write("Web.config", @"<configuration><appSettings><add key=""AppName"" value=""Old App"" /></appSettings><system.web><authentication><forms /></authentication></system.web></configuration>");
 
-            Assert.Equal(ActionResult.Failure, ConfigHelper.GetPropertiesFromWebConfig(session));
+            var session = BackUpAndRead();
+
+            Assert.Equal("", session["AUTHENTICATIONMODE"]);
+            Assert.Equal("", session["FORMSLOGINURL"]);
+            Assert.Equal("Old App", session["APPSETTINGS_APPNAME"]);
         }
 
         [Fact]
