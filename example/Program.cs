@@ -22,8 +22,9 @@ if (succeeded)
 {
     try
     {
-        // The actions look for the configuration files in INSTALLDIR with "WebApp" removed.
-        string configFolder = args[0].Replace("WebApp", "");
+        // The actions look for the configuration files in INSTALLDIR with its last "WebApp" removed.
+        int index = args[0].LastIndexOf("WebApp", StringComparison.Ordinal);
+        string configFolder = index < 0 ? args[0] : args[0].Remove(index, "WebApp".Length);
         foreach (string file in Directory.GetFiles(args[2]))
         {
             File.Copy(file, Path.Combine(configFolder, Path.GetFileName(file)), true);

@@ -168,9 +168,11 @@ namespace Mimerex.WIX
 
         private static string GetConfigPath(Session session, string configName)
         {
-            // Removing "WebApp" from INSTALLDIR puts the configuration files in the parent folder.
-            // Every occurrence in the path is removed, not only the last segment.
-            string configPath = Path.Combine(session["INSTALLDIR"].Replace("WebApp", ""), configName);
+            // Removing the last "WebApp" from INSTALLDIR puts the configuration files in the parent
+            // folder. An earlier occurrence, in the name of a parent folder, is kept.
+            string installDir = session["INSTALLDIR"];
+            int index = installDir.LastIndexOf("WebApp", StringComparison.Ordinal);
+            string configPath = Path.Combine(index < 0 ? installDir : installDir.Remove(index, "WebApp".Length), configName);
             session.Log("Looking for configuration file: \"" + configPath + "\"");
             return configPath;
         }
