@@ -591,10 +591,12 @@ namespace Mimerex.WIX
             // uppercase hexadecimal string of the MD5 digest, with 32 characters.
             byte[] encryptedBytes = File.ReadAllBytes(filePath);
 
-            var md5 = new MD5CryptoServiceProvider();
-            string hash = string.Concat(Array.ConvertAll(md5.ComputeHash(encryptedBytes), x => x.ToString("X2")));
+            using (var md5 = new MD5CryptoServiceProvider())
+            {
+                string hash = string.Concat(Array.ConvertAll(md5.ComputeHash(encryptedBytes), x => x.ToString("X2")));
 
-            return hash;
+                return hash;
+            }
         }
 
         // Hide values of properties holding credentials or connection strings in the installer log
