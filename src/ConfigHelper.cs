@@ -280,9 +280,10 @@ namespace Mimerex.WIX
             var el = doc.Root.XPathSelectElement(configPath);
             // An element without the attribute is skipped like a missing path, so the property
             // stays unset.
-            if (el?.Attribute(configAttributeName) != null)
+            var attribute = el?.Attribute(configAttributeName);
+            if (attribute != null)
             {
-                string value = el.Attribute(configAttributeName).Value;
+                string value = attribute.Value;
                 session.Log("Property set to: \"" + MaskIfSecret(wixPropertyName, value) + "\"");
                 session[wixPropertyName] = value;
             }
