@@ -129,7 +129,7 @@ namespace Mimerex.WIX
                     // For this application the old Web.config is deleted without a backup and no
                     // rollback data is set, so its settings are never read and rollback cannot
                     // restore it.
-                    if (session["Name"] != null && session["Name"] == "MIMEREX REST API")
+                    if (session["Name"] == "MIMEREX REST API")
                     {
                         File.Delete(configPath);
                         return ActionResult.Success;
@@ -247,7 +247,7 @@ namespace Mimerex.WIX
             // When the application name is unrecognised, GetApplication yields None, the AND is
             // None and equals it, so every setting with a non-empty IgnoredBy is skipped and only
             // settings with IgnoredBy None are read.
-            return ((cv.IgnoredBy & application) == application) ? true : false;
+            return (cv.IgnoredBy & application) == application;
         }
 
         private static Application GetApplication(Session session)
