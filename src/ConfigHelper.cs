@@ -590,13 +590,11 @@ namespace Mimerex.WIX
         {
             // The hash serves only to detect change between the backup and update steps. It is an
             // uppercase hexadecimal string of the MD5 digest, with 32 characters.
-            byte[] encryptedBytes = File.ReadAllBytes(filePath);
+            byte[] fileBytes = File.ReadAllBytes(filePath);
 
             using (var md5 = new MD5CryptoServiceProvider())
             {
-                string hash = string.Concat(Array.ConvertAll(md5.ComputeHash(encryptedBytes), x => x.ToString("X2")));
-
-                return hash;
+                return string.Concat(Array.ConvertAll(md5.ComputeHash(fileBytes), x => x.ToString("X2")));
             }
         }
 
