@@ -447,20 +447,20 @@ namespace Mimerex.WIX
             // Keys that contain a dot cannot be addressed, because every dot is treated as a
             // nesting separator.
             string[] folderNames = jsonPath.Split('.');
-            JToken temp = jsonObject;
+            JToken token = jsonObject;
             foreach (string folder in folderNames)
             {
-                if (temp[folder] == null)
+                if (token[folder] == null)
                 {
-                    temp[folder] = new JObject();
+                    token[folder] = new JObject();
                 }
-                temp = temp[folder];
+                token = token[folder];
             }
             // The walk has created empty objects for missing segments, so the final token always
             // exists and is replaced. For "ConnectionStrings.Db" on {} this gives
             // {"ConnectionStrings":{"Db":value}}. A segment that already holds a non-object value
             // makes the next indexer throw.
-            temp.Replace(JToken.FromObject(newValue));
+            token.Replace(JToken.FromObject(newValue));
         }
 
         private static void SetConfigAttributeValue(Session session, XDocument doc, ConfigSetting configSetting)
