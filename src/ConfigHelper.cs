@@ -309,7 +309,7 @@ namespace Mimerex.WIX
                 string webFilePath = GetConfigPath(session, "Web.config");
                 bool webExist = File.Exists(webFilePath);
 
-                bool restoreRenamedBackup = true;
+                bool updateNewWebConfig = true;
                 if (sampleExist)
                 {
                     string contentHash = GetFileHash(sampleFilePath);
@@ -335,7 +335,7 @@ namespace Mimerex.WIX
                             // first. After the move the backup no longer exists under its
                             // timestamped name.
                             File.Move(renamedOriginalFileName, webFilePath);
-                            restoreRenamedBackup = false;
+                            updateNewWebConfig = false;
                         }
                         else
                         {
@@ -348,9 +348,9 @@ namespace Mimerex.WIX
                     session.Log("SampleWeb.config doesn't exist!");
                 }
 
-                // webExist was read before any move. After the restore, restoreRenamedBackup is
+                // webExist was read before any move. After the restore, updateNewWebConfig is
                 // false, so the restored file is not edited.
-                if (webExist && restoreRenamedBackup)
+                if (webExist && updateNewWebConfig)
                 {
                     var document = XDocument.Load(webFilePath);
                     session.Log("Web.config loaded: " + (document.Root != null));
