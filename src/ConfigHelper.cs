@@ -32,7 +32,7 @@ namespace Mimerex.WIX
 
         /// <summary>
         /// AmWs is the only flag left out, so settings marked with this mask are read only for the
-        /// AmWs application (or for an unrecognised name, as IsIgnored shows).
+        /// AmWs application. An unrecognised name skips them too, as IsIgnored shows.
         /// </summary>
         private static readonly Application WebAppRestApiCaWs = Application.WebApp | Application.RestApi | Application.CaWs;
 
