@@ -409,7 +409,7 @@ namespace Mimerex.WIX
             // covers settings not found in the old file and settings that were ignored.
             if (!string.IsNullOrEmpty(value))
             {
-                var modifiedValue = default(object);
+                object modifiedValue;
                 // Kb is stored as a JSON boolean, where "1" gives true and any other non-empty
                 // value gives false. Every other setting is stored as a string.
                 if (configSetting.WixPropertyName == "APPSETTINGS_KB")
